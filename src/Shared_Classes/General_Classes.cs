@@ -1,0 +1,40 @@
+using System;
+using System.Runtime.Serialization;
+using System.Reflection;
+
+namespace Shared_Classes
+{
+    /// <summary>
+    /// Key/value pair kept serializable so it can be stored with binary serialization.
+    /// </summary>
+    [Serializable]
+    public class Keyed_Object
+    {
+        //'************************************* PUBLIC VARIABLES/ENUMS/TYPES/CONSTANTS **********************************************
+
+        public string Key { get; set; }
+        public object Value { get; set; }
+    }
+
+    //Other types provided by this assembly are given full Assembly Qualified Name (AQN) using assembly strong name
+    //Class to convert known types from an old Assembly version to the current version
+    sealed class TypeConvertor : SerializationBinder
+    {
+        /// <summary>
+        /// Maps types stored by the PELSALOR_Instrument assembly onto the same type names in the
+        /// running assembly; returning null leaves other assemblies to the default binding.
+        /// </summary>
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            // Only the unsigned (null key token), neutral-culture form of that assembly is
+            // remapped.
+            if (assemblyName.Contains("PELSALOR_Instrument") && assemblyName.Contains("Culture=neutral, PublicKeyToken=null"))
+            {
+                assemblyName = Assembly.GetExecutingAssembly().FullName;
+                return Type.GetType(typeName + ", " + assemblyName);
+            }
+            return null;
+        }
+    }
+    //End of TypeConverter class
+}
