@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 using BelviLin.Models;
 using BelviLin.Business;
-using Syncfusion.Windows.Shared;
 using BelviLin.Services.Implementations;
 using BelviLin.Communications;
 

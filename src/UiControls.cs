@@ -11,7 +11,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using BelviLin.Business;
-using BelviLin.Business.Graphing;
+using static BelviLin.Business.Graphing;
 using BelviLin.Communications;
 using BelviLin.Models;
 using BelviLin.Services.Implementations;

@@ -3,7 +3,6 @@ using System.Runtime;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Syncfusion.Windows.Shared;
 using BelviLin.Services;
 using BelviLin.Services.Interfaces;
 

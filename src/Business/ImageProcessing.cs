@@ -1399,7 +1399,7 @@ namespace BelviLin.Business
         /// Grabs a frame, applies the stored rotation and, if requested, the stored crop, then
         /// shows it as Gray16. Returns 1 and only logs the error when anything fails.
         /// </summary>
-        public static int UpdateLiveViewImage(ImageControl image, bool cropped)
+        public static int UpdateLiveViewImage(ImageControl image, bool cropped = true)
         {
             try
             {

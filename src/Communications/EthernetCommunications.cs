@@ -16,7 +16,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using BelviLin.Business;
-using BelviLin.Converters;
 using BelviLin.Models;
 using BelviLin.Services;
 using BelviLin.Services.Implementations;

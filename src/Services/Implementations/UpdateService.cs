@@ -17,6 +17,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Diagnostics.Contracts;
+using UpdateStatus = BelviLin.Models.UpdateStatus;
 
 namespace BelviLin.Services.Implementations;
 
@@ -88,7 +89,7 @@ public class UpdateService : IUpdateService
 
             isUpdateRequired |= (allVersionsMatch && currentCode is not null && currentCode != remoteCode);
             versionInfo.RemoteVersion = remoteVersion;
-            versionInfo.UpdateStatus = isUpdateRequired ? UpdateStatus.UpdateAvailable : UpdateStatus.UpToDate;
+            versionInfo.UpdateStatus = isUpdateRequired ? UpdateStatus.UpdateAvailable : UpdateStatus.AppIsUpToDate;
         }
 
         _versionInfo = versionInfo;
