@@ -1864,7 +1864,9 @@ public class UiControls
     public void Header_Click(object sender, RoutedEventArgs e)
     {
         // This will return if the click is not valid
-        if (e.OriginalSource is not GridViewColumnHeader headerClicked) return;
+        if (e.OriginalSource is not GridViewColumnHeader { Column: not null } clickedColumnHeader) return;
+        // The clicked header's column holds the Header object that the checks below compare.
+        var headerClicked = clickedColumnHeader.Column.Header;
 
         // Here we check the header column that was clicked, we identifie if its an expanded table
         // and then adjust accordingly. Updating the table and graph also
