@@ -148,6 +148,20 @@ namespace BelviLin
                     : "Exposure Complete");
             }
 
+            // Aligned as Tare_Instrument_Async does: rotation before the ROIs, then the device
+            // settings reloaded so the ROI calculations see the new values.
+            if (AppService.Instance.AutoAlignOnMeasure)
+            {
+                UiControls.Instance.Update_Status_Text("Aligning...");
+                UiControls.Instance.Update_Status_Text(ImageProcessing.DetectRotation(currentDevice) != 0
+                    ? "Alignment Failed"
+                    : "Alignment 1/2 Complete");
+                UiControls.Instance.Update_Status_Text(ImageProcessing.AlignRois(currentDevice) != 0
+                    ? "Alignment Failed"
+                    : "Alignment Complete");
+                AppService.Instance.GetDeviceSettings();
+            }
+
             var hazeResults = new List<HazeResult>();
             var wavinessResults = new List<WavinessResult>();
             var sharpnessResults = new List<SharpnessResult>();

@@ -530,7 +530,8 @@ namespace BelviLin.Business
                     else
                     {
                         for (pixelCounter = (int)currentDevice.MeasurementAreaSizeData[1];
-                             pixelCounter < (int)currentDevice.MeasurementAreaSizeData[3];
+                             pixelCounter < (int)currentDevice.MeasurementAreaSizeData[1] +
+                                            (int)currentDevice.MeasurementAreaSizeData[3];
                              pixelCounter++)
                         {
                             Array.Copy(inputBuffer,

@@ -839,6 +839,9 @@ namespace BelviLin.Communications
                                 }
                             }
 
+                            // The primary instrument has answered with its settings, so it counts
+                            // as connected.
+                            AppService.Instance.PelsalorDevice!.IsConnected = true;
                             AppService.Instance.GetDeviceSettings();
 
                             UiControls.Instance.Reset_UI();

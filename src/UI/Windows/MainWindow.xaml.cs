@@ -539,7 +539,7 @@ public partial class MainWindow
             }
             else
             {
-                if (AppService.Instance.PelsalorDevice.IsConnected)
+                if (!AppService.Instance.PelsalorDevice.IsConnected)
                 {
                     _messageBoxService.ShowInformation("Please connect an instrument before using expanded mode.");
                     return;
@@ -1057,6 +1057,7 @@ public partial class MainWindow
             // leaves the buttons as they are.
             UiControls.Instance.Disable_All_Buttons();
             EthernetCommunications.PrimaryDevices[0] = null;
+            AppService.Instance.PelsalorDevice.IsConnected = false;
             Main.Lb_Current_Primary_Instrument_Entry.Content = "None";
         }
 
@@ -1094,7 +1095,7 @@ public partial class MainWindow
         {
             Btn_Allign_Instrument.IsEnabled = false;
 
-            if (AppService.Instance.PelsalorDevice.IsConnected)
+            if (!AppService.Instance.PelsalorDevice.IsConnected)
             {
                 _messageBoxService.ShowInformation("Please connect an instrument before using alignment mode.");
                 Btn_Allign_Instrument.IsEnabled = true;
