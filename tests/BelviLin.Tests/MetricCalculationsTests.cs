@@ -60,4 +60,114 @@ public class MetricCalculationsTests
         // Without ASTM correction points the corrected values are left at zero.
         Assert.All(haze.Values, value => Assert.Equal(0, value));
     }
+
+    [Fact]
+    public void Sharpness_MtfAtHalfTheTare_GivesFiftyAndItsClarity()
+    {
+        var device = Device();
+        device.PixelsPerMm = 20;
+        // 64 MTF points spread 0 to 20 lp/mm, so 5 to 10 lp/mm is indices 16 to 31.
+        List<RoiMtfData> Mtf(double scale) => Enumerable.Range(0, device.NumberOfIdRoIs)
+            .Select(_ => new RoiMtfData { Data = Enumerable.Range(0, 64).Select(j => scale * (1 - j / 128.0)).ToArray() })
+            .ToList();
+
+        MetricCalculations.CalculateSharpnessTareData(device,
+            [MetricCalculations.CalculateSharpnessData(Mtf(1), device.PixelsPerMm)]);
+        var sharpness = MetricCalculations.CalculateSharpnessMeasurement(Mtf(0.5), device.RoiSharpnessTareData,
+            device.PixelsPerMm);
+
+        Assert.All(sharpness.Values, value => Assert.Equal(50, value, 9));
+        // 20.797 * ln(50) + 4.107
+        Assert.Equal(85.4653, MetricCalculations.Convert_Sharpness_To_Clarity(sharpness.Values[0]), 4);
+    }
+
+    [Fact]
+    public void Transmission_HalfTheTareLight_GivesFiftyPercentAndTotalsWithDiffuse()
+    {
+        var device = Device();
+        device.DarkValue = 100;
+        device.CameraIntegrationTime = "2";
+        // Six transmission ROIs and the measurement area last, as GatherBaseRoiData lists them.
+        List<RoiIntensityData> Light(double level) => Enumerable.Range(0, device.NumberOfTransRoIs)
+            .Select(i => new RoiIntensityData(i < 6 ? 3 : 5, i < 6 ? 3 : 2))
+            .Select(roi => { Array.Fill(roi.Data, level); return roi; })
+            .ToList();
+
+        MetricCalculations.CalculateTransmissionTareData(device,
+            [MetricCalculations.CalculateTransmissionData(Light(1000)), MetricCalculations.CalculateTransmissionData(Light(1000))]);
+        var transmission = MetricCalculations.CalculateTransmissionMeasurement(Light(550),
+            device.RoiTransmissionTareData, device);
+
+        // (550 - 100) / 2 against (1000 - 100) / 2.
+        Assert.All(transmission.Values, value => Assert.Equal(50, value, 9));
+        // With a haze of 25 the diffuse part is 0.1317 * 25, added to the overall VT (index 6).
+        var diffuse = MetricCalculations.CalculateDiffuseTransmission(25);
+        Assert.Equal(3.2925, diffuse, 9);
+        Assert.Equal(53.2925, MetricCalculations.CalculateTotalTransmission(transmission.Values[6], diffuse), 9);
+    }
+
+    [Fact]
+    public void Waviness_EdgeAlternatingByTwoPixels_AgainstStraightTare()
+    {
+        var device = Device();
+        var straight = Edges(device, (_, column) => column >= 266 ? 1000 : 0);
+        // Rows alternate between edges at 265 and 267: a standard deviation of 1 px.
+        var wavy = Edges(device, (row, column) => column >= (row % 2 == 0 ? 265 : 267) ? 1000 : 0);
+
+        MetricCalculations.CalculateWavinessTareData(device, [MetricCalculations.CalculateWavinessData(straight)]);
+        var waviness = MetricCalculations.CalculateWavinessMeasurement(wavy, device.RoiWavinessTareData,
+            device.PixelsPerMm);
+
+        Assert.All(device.RoiWavinessTareData, rows => Assert.All(rows, position => Assert.Equal(266, position, 9)));
+        // 1 px at 100 px/mm is 10 micrometres.
+        Assert.All(waviness.Values, value => Assert.Equal(10, value, 9));
+    }
+
+    [Fact]
+    public void Waviness_RowsOverFiftyPixelsFromTheMean_TakeTheMean()
+    {
+        var esf = new RoiEsfData(532, 8);
+        for (var row = 0; row < 8; row++)
+            for (var column = 0; column < 532; column++)
+                esf.Data[row, column] = column >= (row == 7 ? 400 : 200) ? 1000 : 0;
+
+        var positions = MetricCalculations.CalculateWavinessData([esf]).RoiMaxGradientData[0];
+
+        // The mean of seven rows at 200 and one at 400 is 225; only the row at 400 is past 50 px.
+        Assert.Equal([200, 200, 200, 200, 200, 200, 200, 225], positions.Select(p => Math.Round(p, 9)));
+    }
+
+    [Fact]
+    public void Haze_AstmCorrection_InterpolatesBetweenTheCorrectionPoints()
+    {
+        var device = Device();
+        // Pairs of {corrected, measured}: 25 measured lies between 20 and 40, which map to 10 and 40.
+        device.AstmCorrectionPoints = [[0, 0], [10, 20], [40, 40], [100, 100]];
+
+        var haze = MetricCalculations.CalculateHazeMeasurement(HazeEdge(device, 200, 800),
+            Enumerable.Repeat(0.8, device.NumberOfIdRoIs).ToArray(), device);
+
+        // 10 + (25 - 20) * (40 - 10) / (40 - 20)
+        Assert.All(haze.Values, value => Assert.Equal(17.5, value, 9));
+    }
+
+    [Fact]
+    public void Mtf_OfASharpEdge_IsFlatAtOne()
+    {
+        const int width = 532, height = 4;
+        var raw = Enumerable.Range(0, width * height).Select(i => i % width >= 100 ? 4000 : 0).ToArray();
+
+        var esf = new RoiEsfData(width, height) { Data = MathCalculations.CalculateEsf(raw, width, height) };
+        var mtf = MathCalculations.CalculateMtf(esf);
+
+        // 532 columns are cut to 512 for the FFT, which keeps 256 frequencies.
+        Assert.Equal(256, mtf.Length);
+        Assert.All(mtf, value => Assert.Equal(1, value, 9));
+    }
+
+    [Fact]
+    public void Esf_RejectsDataThatDoesNotFitTheRoi()
+    {
+        Assert.Throws<ArgumentException>(() => MathCalculations.CalculateEsf(new int[10], 4, 4));
+    }
 }
