@@ -41,7 +41,7 @@ public class UdpSocket
     }
 
     /// <summary>
-    /// Aims the socket at the given endpoint, which may be a broadcast address; no receive loop
+    /// Aims later sends at the given endpoint, which may be a broadcast address; no receive loop
     /// is started.
     /// </summary>
     public void Client(string address, int port)
