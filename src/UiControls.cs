@@ -488,7 +488,7 @@ public class UiControls
     ///     make the UI uniform between all connected devices)
     /// </summary>
     /// <param name="button">The button to be changed</param>
-    /// <param name="styleString">A key to the resource in MainWindow.xaml</param>
+    /// <param name="styleString">A key to the resource in App.xaml</param>
     /// <returns>An integer used for debugging as to whether the styles were changed successfully</returns>
     public int Change_Button_Styles(FrameworkElement button, string styleString)
     {

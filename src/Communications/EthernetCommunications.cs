@@ -174,6 +174,7 @@ namespace BelviLin.Communications
                         ProcessStartInfo startInfo = new ProcessStartInfo("netsh", arguments)
                         {
                             Verb = "runas",
+                            UseShellExecute = true,
                         };
 
                         process.StartInfo = startInfo;

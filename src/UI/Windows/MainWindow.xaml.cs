@@ -1056,6 +1056,7 @@ public partial class MainWindow
             // Clearing the primary slot also disables all buttons. Clearing an external slot
             // leaves the buttons as they are.
             UiControls.Instance.Disable_All_Buttons();
+            AppService.Instance.RemoteMode = false;
             EthernetCommunications.PrimaryDevices[0] = null;
             AppService.Instance.PelsalorDevice.IsConnected = false;
             Main.Lb_Current_Primary_Instrument_Entry.Content = "None";
