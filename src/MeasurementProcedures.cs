@@ -4,7 +4,9 @@ using System.Threading.Tasks;
 
 using BelviLin.Models;
 using BelviLin.Business;
+using BelviLin.Services;
 using BelviLin.Services.Implementations;
+using BelviLin.Services.Interfaces;
 using BelviLin.Communications;
 
 namespace BelviLin
@@ -15,6 +17,9 @@ namespace BelviLin
     /// </summary>
     public class MeasurementProcedures
     {
+        private static readonly IMessageBoxService _messageBoxService = ServiceProvider.GetService<IMessageBoxService>();
+        private static readonly ILoggingService _loggingService = ServiceProvider.GetService<ILoggingService>();
+
         #region Method to tare instrument
 
         /// <summary>
@@ -228,7 +233,8 @@ namespace BelviLin
                     // starts.
                     imagesPerSample--;
                     UiControls.Instance.Update_Progress_Bar(100.0 *
-                                                            (1.0 / (imagesPerSample + 1)));
+                                                            (AppService.Instance.ImagesPerSample - imagesPerSample) /
+                                                            AppService.Instance.ImagesPerSample);
                     if (imagesPerSample <= 0)
                     {
                         // Goes back over the images of the sample just completed; with 3 per
@@ -301,6 +307,19 @@ namespace BelviLin
                             tempCvAverage /= verticalRoiCounter;
                             tempWhAverage /= horizontalRoiCounter;
                             tempWvAverage /= verticalRoiCounter;
+                            // Failed direction readings are zeroed before they join the totals.
+                            if (tempShAverage == 0.0)
+                            {
+                                tempChAverage = 0.0;
+                                tempWhAverage = 0.0;
+                            }
+
+                            if (tempSvAverage == 0.0)
+                            {
+                                tempCvAverage = 0.0;
+                                tempWvAverage = 0.0;
+                            }
+
                             tempHAverage += tempHhAverage;
                             tempSAverage += tempShAverage;
                             tempCAverage += tempChAverage;
@@ -320,18 +339,6 @@ namespace BelviLin
                             {
                                 tempCAverage = 0.0;
                                 tempWAverage = 0.0;
-                            }
-
-                            if (tempShAverage == 0.0)
-                            {
-                                tempChAverage = 0.0;
-                                tempWhAverage = 0.0;
-                            }
-
-                            if (tempSvAverage == 0.0)
-                            {
-                                tempCvAverage = 0.0;
-                                tempWvAverage = 0.0;
                             }
 
                             hAverage += tempHAverage;
@@ -546,11 +553,14 @@ namespace BelviLin
                         uiMeasurement.ClarityRoiValues = averageRoiClarityValues;
                     }
                 }
-                catch
+                catch (Exception e)
                 {
-                    // Any exception repeats the same image slot, including a missing frame or
-                    // missing tare data, so a failure that persists keeps the loop running.
-                    imageCounter--;
+                    // A missing frame or missing tare data would fail again on every retry, so the
+                    // error is shown and the measurement stops as a stop press ends it.
+                    _loggingService.Log("Measurement stopped - " + e.Message);
+                    _messageBoxService.ShowError(e.Message);
+                    UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Stopping";
+                    break;
                 }
             }
 

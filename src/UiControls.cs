@@ -142,6 +142,7 @@ public class UiControls
                         () => { MainWindow.Main.Btn_Take_Multiple_Samples.IsEnabled = false; });
                     break;
                 case "Btn_Tare_PC_Enable":
+                case "Btn_Tare_Instrument_Enable":
                     MainWindow.Main.Dispatcher.Invoke(() => { MainWindow.Main.Btn_Tare_Instrument.IsEnabled = true; });
                     break;
                 case "Btn_Tare_Instrument_Disable":
@@ -1453,9 +1454,10 @@ public class UiControls
                 itemsChecked++;
             }
 
-        // If no measurements are checked we return
+        // If no measurements are checked the graph is cleared and we return
         if (itemsChecked == 0)
         {
+            canvas.Children.Clear();
             return;
         }
 

@@ -3,6 +3,7 @@ using System.Runtime;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using Microsoft.VisualBasic.FileIO;
 using BelviLin.Services;
 using BelviLin.Services.Interfaces;
 
@@ -310,7 +311,35 @@ public class DataImportExport
 
         // A trailing delimiter follows the last value, as in the header line, so a split row ends
         // with one empty extra cell.
-        return string.Join(_delimiter, ret) + _delimiter;
+        return string.Join(_delimiter, ret.Select(QuoteIfNeeded)) + _delimiter;
+    }
+
+    /// <summary>
+    /// A value holding the delimiter or a quote is written in quotes, its own quotes doubled, so
+    /// that SplitLine reads it back as one cell.
+    /// </summary>
+    private static string QuoteIfNeeded(string value) =>
+        value != null && (value.Contains(_delimiter) || value.Contains('"')) ? $"\"{value.Replace("\"", "\"\"")}\"" : value;
+
+    /// <summary>
+    /// Splits a line at the delimiter, reading a quoted cell as one value. A line that is not
+    /// valid in that form, such as one from an older file with a stray quote, is split at every
+    /// delimiter.
+    /// </summary>
+    private static string[] SplitLine(string line)
+    {
+        using var parser = new TextFieldParser(new StringReader(line))
+        {
+            Delimiters = [_delimiter], HasFieldsEnclosedInQuotes = true, TrimWhiteSpace = false
+        };
+        try
+        {
+            return parser.ReadFields() ?? [""];
+        }
+        catch (MalformedLineException)
+        {
+            return line.Split([_delimiter], StringSplitOptions.None);
+        }
     }
 
     public static async Task<int> SaveCsv(string fileName, List<DataExportStructure> data)
@@ -362,6 +391,7 @@ public class DataImportExport
         return await Task.Run(async () =>
         {
             FileStream stream = null;
+            bool dataReplaced = false;
             string tempDataFileName = selectedPath + "\\temp.csv";
             string dataFileName = selectedPath + "\\Data.csv";
 
@@ -384,9 +414,9 @@ public class DataImportExport
                                 Directory.CreateDirectory(imagePath);
 
                             // A frozen bitmap can be read from the dispatcher thread even though
-                            // it was created elsewhere.
-                            if (!line.Image.IsFrozen)
-                                line.Image.Freeze();
+                            // it was created elsewhere. An unfrozen one is frozen on its own
+                            // dispatcher; a frozen one has none.
+                            line.Image.Dispatcher?.Invoke(() => line.Image.Freeze());
 
                             // The index counts every row, not only rows with images, so image file
                             // numbers match the "Image_{index}" cells even with gaps.
@@ -415,6 +445,7 @@ public class DataImportExport
                 // Data.csv is replaced only after every image and row is written to temp
                 // locations.
                 File.Copy(tempDataFileName, dataFileName, true);
+                dataReplaced = true;
 
                 var prevPath = selectedPath + "\\Images";
 
@@ -460,9 +491,10 @@ public class DataImportExport
                 {
                     stream?.Dispose();
                     File.Delete(tempDataFileName);
-                    // The partly written temp image folder is dropped. Images and Data.csv are not
-                    // touched in this path.
-                    Directory.Delete(selectedPath + "\\Temp_Images", true);
+                    // The partly written temp image folder is dropped, unless Data.csv already
+                    // refers to the new images, of which it then holds the only copy.
+                    if (!dataReplaced)
+                        Directory.Delete(selectedPath + "\\Temp_Images", true);
                 }
                 catch
                 {
@@ -613,7 +645,7 @@ public class DataImportExport
                 {
                     // The header row is the first line with an exact "Batch Name" cell. Lines
                     // before it are skipped.
-                    string[] splitLine = line.Split([_delimiter], StringSplitOptions.None);
+                    string[] splitLine = SplitLine(line);
 
                     //Find Header 
                     if (!headerFound && splitLine.Contains("Batch Name"))
@@ -682,7 +714,7 @@ public class DataImportExport
 
                 foreach (string line in lines)
                 {
-                    string[] splitLine = line.Split([_delimiter], StringSplitOptions.None);
+                    string[] splitLine = SplitLine(line);
 
                     //Find Header 
                     if (!headerFound && splitLine.Contains("Batch Name"))

@@ -72,19 +72,19 @@ namespace BelviLin.Business
             maxYValue = Math.Ceiling(maxYValue * power) / power;
             minYValue = Math.Floor(minYValue * power) / power;
 
+            // A flat series would give a zero range and an infinite yScale, so the range is
+            // widened downward, e.g. all values at 2.0 plot over 1.0 to 2.0.
+            if (Math.Abs(maxYValue - minYValue) < 0.1)
+            {
+                minYValue -= 1;
+            }
+
             // The x axis is drawn at value zero, measured up from the minimum; when every value is
             // negative it sits at the top of the range instead.
             double xAxisOffset = minYValue < 0 ? Math.Abs(0 - minYValue) : 0;
             if (maxYValue < 0)
             {
                 xAxisOffset = Math.Abs(maxYValue - minYValue);
-            }
-
-            // A flat series would give a zero range and an infinite yScale, so the range is
-            // widened downward, e.g. all values at 2.0 plot over 1.0 to 2.0.
-            if (Math.Abs(maxYValue - minYValue) < 0.1)
-            {
-                minYValue -= 1;
             }
 
             // Maps minYValue to yMax and maxYValue to Margin, so the plot fills the canvas height

@@ -867,7 +867,7 @@ namespace BelviLin.Business
                 result.RoiTBottomLeft.X = xEdges.First();
                 result.RoiTBottomLeft.Y = yEdges.Last();
                 result.RoiTBottomRight.X = xEdges.Last();
-                result.RoiTBottomRight.Y = yEdges.First();
+                result.RoiTBottomRight.Y = yEdges.Last();
 
                 var horizontalWidth = result.RoiTTopRight.X - result.RoiTTopLeft.X;
                 var verticalHeight = result.RoiTBottomLeft.Y - result.RoiTTopLeft.Y;

@@ -53,7 +53,9 @@ namespace BelviLin.Business
             returnVector[0] = 0;
             for (int i = 1; i < n; i++)
             {
-                returnVector[i] = returnVector[i - 1] + pixelsPerMillimeter / (n - 1);
+                // The vector holds the first half of a 2n-point FFT, so bins step by the
+                // sampling rate over 2n and the axis ends just short of Nyquist.
+                returnVector[i] = returnVector[i - 1] + pixelsPerMillimeter / (2.0 * n);
             }
 
             return returnVector;
@@ -676,7 +678,7 @@ namespace BelviLin.Business
                 int index = 0;
                 int index2 = 0;
 
-                double[] tempArray = new double[10];
+                double[] tempArray = new double[currentDevice.AstmCorrectionPoints.Length];
 
                 int dynamicLength = 0;
                 double tempLen = -1000;
@@ -696,6 +698,8 @@ namespace BelviLin.Business
                 }
 
                 // Calculate by how much the measured value differs from the correction point [i][0] value. Negative result will be the index of measured value.
+                // With no negative result the value lies past every point, and the last segment is used.
+                index = dynamicLength - 1;
                 for (int i = 0; i < dynamicLength; i++)
                 {
                     tempArray[i] = hazeResult.UncorrectedValues[roiCount] - currentDevice.AstmCorrectionPoints[i][1];
@@ -759,7 +763,7 @@ namespace BelviLin.Business
         public static void CalculateTransmissionTareData(PelsalorDevice currentDevice,
             List<TransmissionResult> transmissionResults)
         {
-            int roiCount = currentDevice.NumberOfIdRoIs;
+            int roiCount = currentDevice.NumberOfTransRoIs;
             int outerArrayLength = transmissionResults[0].Data[0].Length;
             int innerArrayLength = transmissionResults[0].Data.Last().Length;
 

@@ -586,6 +586,11 @@ namespace BelviLin.Communications
                 {
                     var ipEndPoint = new IPEndPoint(IPAddress.Parse(address), port);
 
+                    if (!DynamicVars.Any(networkInterface => networkInterface.ReceivingAddress.Contains(address[..3])))
+                    {
+                        throw new ApplicationException("No network interface on the address's network.");
+                    }
+
                     _sendingSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream,
                         ProtocolType.Tcp);
 
@@ -601,7 +606,8 @@ namespace BelviLin.Communications
                         throw new ApplicationException("Failed to connect server.");
                     }
 
-                    // This is so that software will be able to send data within its own environment
+                    // This is so that software will be able to send data within its own environment;
+                    // the frame is sent once, from the first interface that matches.
                     foreach (var networkInterface in DynamicVars)
                     {
                         if (networkInterface.ReceivingAddress.Contains(address[..3]))
@@ -640,6 +646,7 @@ namespace BelviLin.Communications
                             Array.Copy(endBuffer, 0, buffer, sentBuffer.Length + dataLength, endBuffer.Length);
 
                             _sendingSocket.Send(buffer);
+                            break;
                         }
                     }
 
@@ -685,19 +692,21 @@ namespace BelviLin.Communications
                     if (input != null)
                     {
                         var ms = new MemoryStream(input);
-                        BinaryFormatter bf = new BinaryFormatter();
+                        BinaryFormatter bf = new BinaryFormatter {Binder = new TypeConvertor()};
                         var infoPacket = (IList<object>)bf.Deserialize(ms);
                         var discoveredDevice = new Device((string)infoPacket[0], (string)infoPacket[1], (string)infoPacket[2], (int)infoPacket[3]);
 
-                        if (!DeviceList.Any(storedDevice => 
-                                storedDevice.DeviceSn == discoveredDevice.DeviceSn &&
-                                    storedDevice.DeviceIp == discoveredDevice.DeviceIp &&
-                                        storedDevice.DeviceName == discoveredDevice.DeviceName &&
-                                            storedDevice.DevicePort == discoveredDevice.DevicePort))
+                        // Replies are handled on several threads at once, so the list is checked
+                        // and filled on the UI thread, in step with the list box that it indexes.
+                        MainWindow.Main.Dispatcher.Invoke(() =>
                         {
-                            DeviceList.Add(discoveredDevice);
-                            MainWindow.Main.Dispatcher.Invoke(() =>
+                            if (!DeviceList.Any(storedDevice => 
+                                    storedDevice.DeviceSn == discoveredDevice.DeviceSn &&
+                                        storedDevice.DeviceIp == discoveredDevice.DeviceIp &&
+                                            storedDevice.DeviceName == discoveredDevice.DeviceName &&
+                                                storedDevice.DevicePort == discoveredDevice.DevicePort))
                             {
+                                DeviceList.Add(discoveredDevice);
                                 TextBlock deviceInfoTxBx = new TextBlock
                                 {
                                     Foreground = Brushes.White,
@@ -705,8 +714,8 @@ namespace BelviLin.Communications
                                     Text = $"Device: {discoveredDevice.DeviceName}, SN: {discoveredDevice.DeviceSn} @ {discoveredDevice.DeviceIp} : {discoveredDevice.DevicePort}",
                                 };
                                 MainWindow.Main.LstBx_Discovered_Devices.Items.Add(deviceInfoTxBx);
-                            });
-                        }
+                            }
+                        });
                     }
                     else
                     {
@@ -763,7 +772,17 @@ namespace BelviLin.Communications
                         {
                             UiControls.Instance.Disable_All_Buttons();
                             UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Working";
-                            await MeasurementProcedures.Tare_Instrument_Async(10, AppService.Instance.PelsalorDevice);
+                            try
+                            {
+                                await MeasurementProcedures.Tare_Instrument_Async(10, AppService.Instance.PelsalorDevice);
+                            }
+                            catch (Exception e)
+                            {
+                                // A missing frame aborts the tare; the error is shown and the UI
+                                // is reset below instead of staying disabled.
+                                _loggingService.Log("Tare stopped - " + e.Message);
+                                _messageBoxService.ShowError(e.Message);
+                            }
                             UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Idle";
                             UiControls.Instance.Reset_UI();
                             UiControls.Instance.Enable_All_Buttons();
@@ -867,7 +886,7 @@ namespace BelviLin.Communications
                     if (input != null)
                     {
                         var ms = new MemoryStream(input);
-                        BinaryFormatter bf = new BinaryFormatter();
+                        BinaryFormatter bf = new BinaryFormatter {Binder = new TypeConvertor()};
                         IList<object> tempDeserializedOutput = (IList<object>)bf.Deserialize(ms);
                         UiControls.Instance.SyncUi((string)tempDeserializedOutput[0], tempDeserializedOutput[1]);
                     }

@@ -255,7 +255,8 @@ namespace BelviLin.Models
             if (MainWindow.ExpandedGraph.Dispatcher.Invoke(() => MainWindow.ExpandedGraph.IsLoaded))
             {
                 // Check to see if the expanded curves/results window is drawn, if so update graph
-                UiControls.Instance.Create_Selected_Results_Graph(MainWindow.ExpandedGraph.Cnv_Expanded_Graph);
+                MainWindow.ExpandedGraph.Dispatcher.Invoke(() =>
+                    UiControls.Instance.Create_Selected_Results_Graph(MainWindow.ExpandedGraph.Cnv_Expanded_Graph));
             }
             // Raised last so that anything bound to IsChecked hears of the change only after both
             // graphs have been redrawn.

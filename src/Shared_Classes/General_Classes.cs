@@ -22,7 +22,8 @@ namespace Shared_Classes
     {
         /// <summary>
         /// Maps types stored by the PELSALOR_Instrument assembly onto the same type names in the
-        /// running assembly; returning null leaves other assemblies to the default binding.
+        /// running assembly and binds the list of objects that every network payload is sent in;
+        /// any other type is refused, so no other object is built from bytes off the network.
         /// </summary>
         public override Type BindToType(string assemblyName, string typeName)
         {
@@ -33,7 +34,11 @@ namespace Shared_Classes
                 assemblyName = Assembly.GetExecutingAssembly().FullName;
                 return Type.GetType(typeName + ", " + assemblyName);
             }
-            return null;
+            if (typeName.StartsWith("System.Collections.Generic.List`1[[System.Object,"))
+            {
+                return typeof(List<object>);
+            }
+            throw new SerializationException($"Type {typeName} is not expected in a payload.");
         }
     }
     //End of TypeConverter class

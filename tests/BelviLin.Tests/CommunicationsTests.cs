@@ -49,6 +49,26 @@ public class CommunicationsTests
         Assert.Equal(points, (double[][])settings["ASTM_Correction_Points"]);
     }
 
+    [Fact]
+    public void DeviceInfoPayload_IsRead_AndOtherTypesInAPayloadAreRefused()
+    {
+        static MemoryStream Payload(List<object> packet)
+        {
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, packet);
+            stream.Position = 0;
+            return stream;
+        }
+
+        // As EthernetCommunications reads <DeviceInfo>: name, serial number, address and port.
+        var info = (IList<object>)new BinaryFormatter { Binder = new TypeConvertor() }
+            .Deserialize(Payload(["PELSALOR", "PL-0042", "127.0.0.1", 50001]));
+        Assert.Equal(["PELSALOR", "PL-0042", "127.0.0.1", 50001], info);
+
+        Assert.Throws<SerializationException>(() => new BinaryFormatter { Binder = new TypeConvertor() }
+            .Deserialize(Payload(["TxBl_Status_Text", new Version(1, 0)])));
+    }
+
     private static byte[] Frame(string tcpInfo, string command, byte[] payload) =>
         [.. Encoding.ASCII.GetBytes($"!({tcpInfo})<{command}>[{payload.Length}]"), .. payload, .. "\r\n"u8];
 

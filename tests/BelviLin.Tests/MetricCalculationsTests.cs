@@ -65,8 +65,9 @@ public class MetricCalculationsTests
     public void Sharpness_MtfAtHalfTheTare_GivesFiftyAndItsClarity()
     {
         var device = Device();
-        device.PixelsPerMm = 20;
-        // 64 MTF points spread 0 to 20 lp/mm, so 5 to 10 lp/mm is indices 16 to 31.
+        device.PixelsPerMm = 40;
+        // 64 MTF points are the first half of a 128-point FFT at 40 px/mm, so they step by
+        // 40 / 128 lp/mm and 5 to 10 lp/mm is indices 17 to 32.
         List<RoiMtfData> Mtf(double scale) => Enumerable.Range(0, device.NumberOfIdRoIs)
             .Select(_ => new RoiMtfData { Data = Enumerable.Range(0, 64).Select(j => scale * (1 - j / 128.0)).ToArray() })
             .ToList();
@@ -76,6 +77,7 @@ public class MetricCalculationsTests
         var sharpness = MetricCalculations.CalculateSharpnessMeasurement(Mtf(0.5), device.RoiSharpnessTareData,
             device.PixelsPerMm);
 
+        Assert.Equal((17, 32), (sharpness.LowerBoundIndices[0], sharpness.UpperBoundIndices[0]));
         Assert.All(sharpness.Values, value => Assert.Equal(50, value, 9));
         // 20.797 * ln(50) + 4.107
         Assert.Equal(85.4653, MetricCalculations.Convert_Sharpness_To_Clarity(sharpness.Values[0]), 4);

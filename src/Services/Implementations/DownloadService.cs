@@ -59,13 +59,13 @@ public class DownloadService
 
         if (!response.IsSuccessStatusCode)
         {
-            _loggingService.Log($"Dowload Failed, StatusCode: {response.StatusCode}, Message: {response.Content}");
+            _loggingService.Log($"Dowload Failed, StatusCode: {response.StatusCode}, Message: {await response.Content.ReadAsStringAsync()}");
             return statusCode;
         }
 
         _loggingService.Log("Dowload Success");
         await using Stream responseStream = await response.Content.ReadAsStreamAsync();
-        await using FileStream fileStream = File.OpenWrite(targetFilepath);
+        await using FileStream fileStream = File.Create(targetFilepath);
         await responseStream.CopyToAsync(fileStream);
 
         return statusCode;

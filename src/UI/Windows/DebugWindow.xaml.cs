@@ -78,8 +78,9 @@ public partial class DebugWindow
     private void Resize_Elements()
     {
         // Device data may not be loaded yet, or a checkbox may be checked before Loaded sets the
-        // device. The overlays then keep their XAML layout.
-        if (_currentDevice?.MeasurementAreaSizeData == null || _currentDevice.RoiLocations == null || _currentDevice.TransmissionRoiLocations == null)
+        // device or before the image is laid out. The overlays then keep their XAML layout.
+        if (_currentDevice?.MeasurementAreaSizeData == null || _currentDevice.RoiLocations == null || _currentDevice.TransmissionRoiLocations == null ||
+            Live_Image.ActualWidth == 0 || Live_Image.ActualHeight == 0)
         {
             return;
         }
@@ -90,8 +91,7 @@ public partial class DebugWindow
         _expandedImageWidthMod = 0;
 
         // Camera pixels per displayed pixel: a 2048-pixel-wide frame shown 512 wide gives 4, so a
-        // 200-pixel ROI is drawn 50 wide. Before layout, ActualWidth and ActualHeight are 0, the
-        // factors are infinite and every derived size and margin is 0.
+        // 200-pixel ROI is drawn 50 wide.
         _imageHeightScaleFactor = _expandedImageHeight / Live_Image.ActualHeight;
         _imageWidthScaleFactor = _expandedImageWidth / Live_Image.ActualWidth;
 

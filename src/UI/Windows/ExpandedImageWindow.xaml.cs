@@ -554,18 +554,7 @@ public partial class ExpandedImageWindow
     /// <param name="e">Related arguments</param>
     private void Btn_Compare_Image_Click(object sender, RoutedEventArgs e)
     {
-        // The copy hides its Compare button, so it cannot open further comparisons and its Closed
-        // handler returns early. Owner makes it close together with this window.
-        var expandedImageWindow = new ExpandedImageWindow
-        {
-            Btn_Compare_Image =
-            {
-                Visibility = Visibility.Hidden
-            },
-            Owner = this
-        };
-
-        // An empty list returns silently, and the window built above is never shown.
+        // An empty list returns silently, before any window is built.
         if (MainWindow.Main.LstVw_Previouse_Results.Items.Count <= 0) return;
         if (MainWindow.Main.LstVw_Previouse_Results.SelectedItems.Count <= 0)
         {
@@ -573,6 +562,17 @@ public partial class ExpandedImageWindow
             return;
         }
         {
+            // The copy hides its Compare button, so it cannot open further comparisons and its
+            // Closed handler returns early. Owner makes it close together with this window.
+            var expandedImageWindow = new ExpandedImageWindow
+            {
+                Btn_Compare_Image =
+                {
+                    Visibility = Visibility.Hidden
+                },
+                Owner = this
+            };
+
             // The list's selected index is used to index PreviousResults, so both must hold rows
             // in the same order. With several rows selected, this is the first selected one.
             var tempIndex = MainWindow.Main.LstVw_Previouse_Results.SelectedIndex;

@@ -462,7 +462,17 @@ public partial class MainWindow
                         UiControls.Instance.Disable_All_Buttons();
                         UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Working";
 
-                        await MeasurementProcedures.Tare_Instrument_Async(10,AppService.Instance.PelsalorDevice);
+                        try
+                        {
+                            await MeasurementProcedures.Tare_Instrument_Async(10,AppService.Instance.PelsalorDevice);
+                        }
+                        catch (Exception ex)
+                        {
+                            // A missing frame aborts the tare. The error is shown here, since
+                            // leaving this handler it would end the application.
+                            _loggingService.Log("Tare stopped - " + ex.Message);
+                            _messageBoxService.ShowError(ex.Message);
+                        }
 
                         UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Idle";
                         UiControls.Instance.Reset_UI();
@@ -931,12 +941,15 @@ public partial class MainWindow
             try
             {
                 // Port text that is not a valid int throws inside the try, so nothing is sent.
-                EthernetCommunications.Send_Data("Identify", TxBx_Manual_Device_IP_Entry.Text, int.Parse(TxBx_Manual_Device_Port_Entry.Text), null);
+                if (EthernetCommunications.Send_Data("Identify", TxBx_Manual_Device_IP_Entry.Text, int.Parse(TxBx_Manual_Device_Port_Entry.Text), null) == 0) return;
             }
             catch
             {
                 
             }
+
+            // A port that is not a number and a failed send both end here.
+            _messageBoxService.ShowError("Could not reach the device, Please check its IP address and port");
         }
 
         private void Btn_Refresh_Available_Devices_List_Click(object sender, RoutedEventArgs e)
@@ -948,6 +961,13 @@ public partial class MainWindow
         private async void Btn_Set_Static_IP_Click(object sender, RoutedEventArgs e)
         {
             // The adapter is taken from StoredAdapters at the index selected in the interface box.
+            if (EthernetCommunications.SelectedNetworkAdaptor < 0 ||
+                EthernetCommunications.SelectedNetworkAdaptor >= EthernetCommunications.StoredAdapters.Count)
+            {
+                _messageBoxService.ShowInformation("Please select a network adapter before setting a static IP.");
+                return;
+            }
+
             await EthernetCommunications.Set_Static_IP(
                 EthernetCommunications.StoredAdapters[EthernetCommunications.SelectedNetworkAdaptor],
                 TxBx_Set_IP_Entry.Text,
