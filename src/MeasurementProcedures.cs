@@ -29,9 +29,9 @@ namespace BelviLin
         public static async Task Tare_Instrument_Async(int numberOfImages, PelsalorDevice currentDevice)
         {
             // The whole sequence runs on a pool thread; the inner lambda returns
-            // Task.CompletedTask, so Task.Run unwraps it and the await finishes only when taring
-            // is done.
-            await Task.Run(() =>
+            // Task.CompletedTask, so Task.Run unwraps it and the awaited task finishes only when
+            // taring is done.
+            var tare = Task.Run(() =>
             {
                 UiControls.Instance.Update_Status_Text("Exposing...");
                 // Exposure and alignment failures are only reported; taring carries on with
@@ -121,6 +121,18 @@ namespace BelviLin
                 
                 return Task.CompletedTask;
             } );
+
+            try
+            {
+                await tare;
+            }
+            catch (Exception e)
+            {
+                // A missing frame aborts the tare before any tare data is written. The error is
+                // shown here, so the callers reset the UI as after a finished tare.
+                _loggingService.Log("Tare stopped - " + e.Message);
+                _messageBoxService.ShowError(e.Message);
+            }
         }
 
         #endregion

@@ -772,17 +772,7 @@ namespace BelviLin.Communications
                         {
                             UiControls.Instance.Disable_All_Buttons();
                             UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Working";
-                            try
-                            {
-                                await MeasurementProcedures.Tare_Instrument_Async(10, AppService.Instance.PelsalorDevice);
-                            }
-                            catch (Exception e)
-                            {
-                                // A missing frame aborts the tare; the error is shown and the UI
-                                // is reset below instead of staying disabled.
-                                _loggingService.Log("Tare stopped - " + e.Message);
-                                _messageBoxService.ShowError(e.Message);
-                            }
+                            await MeasurementProcedures.Tare_Instrument_Async(10, AppService.Instance.PelsalorDevice);
                             UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Idle";
                             UiControls.Instance.Reset_UI();
                             UiControls.Instance.Enable_All_Buttons();

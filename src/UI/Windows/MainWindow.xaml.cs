@@ -462,17 +462,7 @@ public partial class MainWindow
                         UiControls.Instance.Disable_All_Buttons();
                         UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Working";
 
-                        try
-                        {
-                            await MeasurementProcedures.Tare_Instrument_Async(10,AppService.Instance.PelsalorDevice);
-                        }
-                        catch (Exception ex)
-                        {
-                            // A missing frame aborts the tare. The error is shown here, since
-                            // leaving this handler it would end the application.
-                            _loggingService.Log("Tare stopped - " + ex.Message);
-                            _messageBoxService.ShowError(ex.Message);
-                        }
+                        await MeasurementProcedures.Tare_Instrument_Async(10,AppService.Instance.PelsalorDevice);
 
                         UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Idle";
                         UiControls.Instance.Reset_UI();
