@@ -309,7 +309,7 @@ namespace BelviLin.Communications
                                     else break;
 
                                     socketNumber++;
-                                    if (socketNumber > 99) socketNumber = 0;
+                                    if (socketNumber >= NumberOfPermittedClients) socketNumber = 0;
                                 }
                             }
                         }
@@ -1120,7 +1120,7 @@ namespace BelviLin.Communications
             {
                 if (extDevice is {DeviceConnected: true})
                 {
-                    if (Send_Data(command, extDevice.DeviceIp, (int)extDevice.DevicePort, toSend) != 0)
+                    if (Send_Data(command, extDevice.DeviceIp, extDevice.DevicePort, toSend) != 0)
                     {
                         // if the send is unsuccessful assume the client connection has been lost and exclude it from future transmissions
                         extDevice.DeviceConnected = false;
@@ -1160,7 +1160,7 @@ namespace BelviLin.Communications
 
                     _awaitingImageFrame = true;
 
-                    if (Send_Data("Image", device.DeviceIp, (int)device.DevicePort, null) != 0)
+                    if (Send_Data("Image", device.DeviceIp, device.DevicePort, null) != 0)
                     {
                         throw new Exception("Send_Data returned with 1");
                     }
@@ -1200,7 +1200,7 @@ namespace BelviLin.Communications
                     _messageBoxService.ShowError("Primary Device is not set or not connected.");
                     return;
                 }
-                Send_Data("Set_Integration_Time", device.DeviceIp, (int)device.DevicePort,
+                Send_Data("Set_Integration_Time", device.DeviceIp, device.DevicePort,
                     Encoding.UTF8.GetBytes(value));
                 Thread.Sleep(int.Parse(value) / 500);
 
