@@ -355,7 +355,7 @@ namespace BelviLin.Communications
             string identifierIn = "";
             string sentDataLength = "";
             int dataLength = 0;
-            int receivethreashold = timeOut;
+            int receiveThreshold = timeOut;
 
             // Create a task for data transactions this way we could use synchronous calls
             // while the main loop in this thread is processing.
@@ -365,7 +365,7 @@ namespace BelviLin.Communications
                 {
                     StateObject dataStateObject = new StateObject(0);
 
-                    while (inputSocket.Connected && receivethreashold > 0)
+                    while (inputSocket.Connected && receiveThreshold > 0)
                     {
                         while (inputSocket.Available > 0)
                         {
@@ -519,12 +519,12 @@ namespace BelviLin.Communications
 
                         if (!endFlag)
                         {
-                            receivethreashold -= 10;
+                            receiveThreshold -= 10;
                             Thread.Sleep(10);
                         }
                         else
                         {
-                            receivethreashold = 0;
+                            receiveThreshold = 0;
                         }
                     }
 
