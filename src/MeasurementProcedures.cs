@@ -28,8 +28,7 @@ namespace BelviLin
         /// </summary>
         public static async Task Tare_Instrument_Async(int numberOfImages, PelsalorDevice currentDevice)
         {
-            // The whole sequence runs on a pool thread; the inner lambda returns
-            // Task.CompletedTask, so Task.Run unwraps it and the awaited task finishes only when
+            // The whole sequence runs on a pool thread; the awaited task finishes only when
             // taring is done.
             var tare = Task.Run(() =>
             {
@@ -118,8 +117,6 @@ namespace BelviLin
                 MetricCalculations.CalculateTransmissionTareData(currentDevice, transList);
                 MetricCalculations.CalculateSharpnessTareData(currentDevice, sharpnessList);
                 MetricCalculations.CalculateWavinessTareData(currentDevice, wavinessList);
-                
-                return Task.CompletedTask;
             } );
 
             try
@@ -151,7 +148,7 @@ namespace BelviLin
             var verticalRoiCounter = 0;
             // Counts down the images still missing in the current sample; reset to ImagesPerSample
             // after each sample.
-            var imagesPerSample = AppService.Instance.ImagesPerSample;
+            var imagesLeftInSample = AppService.Instance.ImagesPerSample;
             double hAverage = 0, tAverage = 0, sAverage = 0, cAverage = 0, wAverage = 0;
             double tempHAverage = 0, tempHhAverage = 0, tempHvAverage = 0, tempSAverage = 0, tempShAverage = 0,
                 tempSvAverage = 0, tempCAverage = 0, tempChAverage = 0, tempCvAverage = 0, tempWAverage = 0,
@@ -243,11 +240,11 @@ namespace BelviLin
 
                     // After the last image of a sample the count reaches zero and averaging
                     // starts.
-                    imagesPerSample--;
+                    imagesLeftInSample--;
                     UiControls.Instance.Update_Progress_Bar(100.0 *
-                                                            (AppService.Instance.ImagesPerSample - imagesPerSample) /
+                                                            (AppService.Instance.ImagesPerSample - imagesLeftInSample) /
                                                             AppService.Instance.ImagesPerSample);
-                    if (imagesPerSample <= 0)
+                    if (imagesLeftInSample <= 0)
                     {
                         // Goes back over the images of the sample just completed; with 3 per
                         // sample and imageCounter 5, images 3 to 5.
@@ -530,7 +527,7 @@ namespace BelviLin
                         sAverage = 0;
                         cAverage = 0;
                         wAverage = 0;
-                        imagesPerSample = AppService.Instance.ImagesPerSample;
+                        imagesLeftInSample = AppService.Instance.ImagesPerSample;
                         // There is no wait or sound after the final sample.
                         if (imageCounter != numOfImages - 1)
                         {
@@ -542,14 +539,14 @@ namespace BelviLin
                             UiControls.Instance.Update_Status_Text("Waiting...");
                             // Steps of 10 with a 10 ms sleep each, so the wait is about imageDelay
                             // ms; a status change ends it early.
-                            for (var current_Delay = 1; current_Delay < imageDelay; current_Delay += 10)
+                            for (var currentDelay = 1; currentDelay < imageDelay; currentDelay += 10)
                             {
                                 if (UiControls.Instance.GeneralUiBindings.MeasurementStatus != "Working")
                                 {
                                     break;
                                 }
 
-                                UiControls.Instance.Update_Progress_Bar(delayIncrement * current_Delay);
+                                UiControls.Instance.Update_Progress_Bar(delayIncrement * currentDelay);
                                 // Blocks the calling thread; the method runs sequentially on
                                 // whichever thread resumed it after the sound await.
                                 System.Threading.Thread.Sleep(10);
