@@ -612,9 +612,7 @@ namespace BelviLin.Communications
                     {
                         if (networkInterface.ReceivingAddress.Contains(address[..3]))
                         {
-                            string package;
-
-                            package = "";
+                            string package = "";
                             package += "!";
                             package += "(" + networkInterface.ReceivingAddress + ":" + networkInterface.ReceivingPort +
                                        ")";
@@ -1239,8 +1237,7 @@ namespace BelviLin.Communications
                     {
                         var ip = int.Parse(ipPart[i]);
                         var mask = int.Parse(maskPart[i]) ^ 255;
-                        int or = ip | mask;
-                        broadcastIP.Add(or.ToString());
+                        broadcastIP.Add((ip | mask).ToString());
                     }
 
                     string queryIP = $"{broadcastIP[0]}.{broadcastIP[1]}.{broadcastIP[2]}.{broadcastIP[3]}";
@@ -1248,9 +1245,7 @@ namespace BelviLin.Communications
                     // Supplying a TCP formatted address to send broadcast UDP messages.
                     _broadCastSendSocket.Client(queryIP, port);
 
-                    string package;
-
-                    package = "";
+                    string package = "";
                     package += "!";
                     package += "(" + networkInterface.ReceivingAddress + ":" + networkInterface.ReceivingPort + ")";
                     package += "<" + command + ">";
