@@ -12,7 +12,7 @@ namespace BelviLin.Business
         {
             var enumerable = values as double[] ?? values.ToArray();
             var avg = enumerable.Sum() / enumerable.Length;
-            return Math.Sqrt(enumerable.Cast<double>().Select(value => (value - avg) * (value - avg)).Sum() /
+            return Math.Sqrt(enumerable.Select(value => (value - avg) * (value - avg)).Sum() /
                              enumerable.Length);
         }
 
@@ -655,10 +655,10 @@ namespace BelviLin.Business
             currentDevice.RoiHazeTareData = averageValues;
         }
 
-        public static HazeResult CalculateHazeMeasurement(List<RoiEsfData> raRoiEsfDataList,
+        public static HazeResult CalculateHazeMeasurement(List<RoiEsfData> roiEsfDataList,
             double[] roiHazeTareData, PelsalorDevice currentDevice)
         {
-            HazeResult hazeResult = CalculateHazeData(raRoiEsfDataList, currentDevice);
+            HazeResult hazeResult = CalculateHazeData(roiEsfDataList, currentDevice);
 
             // Haze tare correction
             for (int roiCount = 0; roiCount < currentDevice.NumberOfIdRoIs; roiCount++)
@@ -864,14 +864,14 @@ namespace BelviLin.Business
             };
 
             //  Calculate sharpness data
-            Parallel.For(0, roiCount, roiCount =>
+            Parallel.For(0, roiCount, roiIndex =>
             {
-                sharpnessResult.XValues[roiCount] =
-                    MathCalculations.CalculateMtfXValues(roiMtfDataList[roiCount].Data, pixelsPerMm);
+                sharpnessResult.XValues[roiIndex] =
+                    MathCalculations.CalculateMtfXValues(roiMtfDataList[roiIndex].Data, pixelsPerMm);
                 Tuple<int, int> tuple = MathCalculations.FilterArrayByRange(
-                    sharpnessResult.XValues[roiCount], 5, 10);
-                sharpnessResult.LowerBoundIndices[roiCount] = tuple.Item1;
-                sharpnessResult.UpperBoundIndices[roiCount] = tuple.Item2;
+                    sharpnessResult.XValues[roiIndex], 5, 10);
+                sharpnessResult.LowerBoundIndices[roiIndex] = tuple.Item1;
+                sharpnessResult.UpperBoundIndices[roiIndex] = tuple.Item2;
             });
 
             return sharpnessResult;
@@ -925,32 +925,32 @@ namespace BelviLin.Business
 
             int roiCount = roiMtfDataList.Count;
 
-            Parallel.For(0, roiCount, roiCount =>
+            Parallel.For(0, roiCount, roiIndex =>
             {
-                double[] dataTared = new double[roiMtfDataList[roiCount].Data.Length];
-                for (int j = 0; j < roiMtfDataList[roiCount].Data.Length; j++)
+                double[] dataTared = new double[roiMtfDataList[roiIndex].Data.Length];
+                for (int j = 0; j < roiMtfDataList[roiIndex].Data.Length; j++)
                 {
-                    dataTared.SetValue(1 - (roiMtfDataList[roiCount].Data[j] /
-                                            roiTareData[roiCount][j]), j);
+                    dataTared.SetValue(1 - (roiMtfDataList[roiIndex].Data[j] /
+                                            roiTareData[roiIndex][j]), j);
                 }
 
                 double average = 0;
-                for (int i = sharpnessResult.LowerBoundIndices[roiCount];
-                     i < sharpnessResult.UpperBoundIndices[roiCount];
+                for (int i = sharpnessResult.LowerBoundIndices[roiIndex];
+                     i < sharpnessResult.UpperBoundIndices[roiIndex];
                      i++)
                 {
                     average += dataTared[i];
                 }
 
                 double yield = 100 - (100 * (average /
-                                             (sharpnessResult.UpperBoundIndices[roiCount] -
-                                              sharpnessResult.LowerBoundIndices[roiCount])));
+                                             (sharpnessResult.UpperBoundIndices[roiIndex] -
+                                              sharpnessResult.LowerBoundIndices[roiIndex])));
                 if (yield > 101 || yield < 0)
                 {
                     yield = 0;
                 }
 
-                sharpnessResult.Values[roiCount] = yield;
+                sharpnessResult.Values[roiIndex] = yield;
             });
             return sharpnessResult;
         }
@@ -965,12 +965,12 @@ namespace BelviLin.Business
             WavinessResult wavinessResult = new WavinessResult(roiCount);
 
             // Calculate Waviness
-            Parallel.For(0, roiCount, roiCount =>
+            Parallel.For(0, roiCount, roiIndex =>
             {
-                wavinessResult.RoiMaxGradientData[roiCount] = MathCalculations.CalculateMaxGradientPosition(
-                    roiEsfDataList[roiCount].Data,
-                    roiEsfDataList[roiCount].RoiWidth,
-                    roiEsfDataList[roiCount].RoiHeight);
+                wavinessResult.RoiMaxGradientData[roiIndex] = MathCalculations.CalculateMaxGradientPosition(
+                    roiEsfDataList[roiIndex].Data,
+                    roiEsfDataList[roiIndex].RoiWidth,
+                    roiEsfDataList[roiIndex].RoiHeight);
             });
             // we take the mean value and exclude columns that end up being more than 50 px apart from the row
             Parallel.For(0, roiCount, roiCounter =>
@@ -1023,19 +1023,19 @@ namespace BelviLin.Business
             currentDevice.RoiWavinessTareData = averageValues;
         }
 
-        public static WavinessResult CalculateWavinessMeasurement(List<RoiEsfData> roiEsfDataLast,
+        public static WavinessResult CalculateWavinessMeasurement(List<RoiEsfData> roiEsfDataList,
             double[][] roiTareData, double pixelsPerMilliMeter)
         {
-            WavinessResult wavinessResult = CalculateWavinessData(roiEsfDataLast);
+            WavinessResult wavinessResult = CalculateWavinessData(roiEsfDataList);
 
-            int roiCount = roiEsfDataLast.Count;
+            int roiCount = roiEsfDataList.Count;
 
-            Parallel.For(0, roiCount, roiCount =>
+            Parallel.For(0, roiCount, roiIndex =>
             {
-                double uncorrectedVa = MathCalculations.StdDev(wavinessResult.RoiMaxGradientData[roiCount]);
-                double meanVa = MathCalculations.StdDev(roiTareData[roiCount]);
+                double uncorrectedVa = MathCalculations.StdDev(wavinessResult.RoiMaxGradientData[roiIndex]);
+                double meanVa = MathCalculations.StdDev(roiTareData[roiIndex]);
                 double va = Math.Abs(uncorrectedVa - meanVa);
-                wavinessResult.Values[roiCount] = (va / pixelsPerMilliMeter) * 1000;
+                wavinessResult.Values[roiIndex] = (va / pixelsPerMilliMeter) * 1000;
             });
 
             return wavinessResult;
