@@ -213,8 +213,8 @@ namespace BelviLin.Business
 
             // Uses the same x mapping as the plotted samples, so the pointer lands exactly on
             // sample selectedIndex.
-            double pieceDuration = xMin + xScale * selectedIndex;
-            pointerGeometry.Children.Add(new LineGeometry(new Point(pieceDuration, Margin), new Point(pieceDuration, yMax + yScale / yAxisMarkerScaleFactor / 2)));
+            double pointerX = xMin + xScale * selectedIndex;
+            pointerGeometry.Children.Add(new LineGeometry(new Point(pointerX, Margin), new Point(pointerX, yMax + yScale / yAxisMarkerScaleFactor / 2)));
 
             var pointer = new Path
             {
