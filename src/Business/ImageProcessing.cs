@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -207,8 +206,6 @@ namespace BelviLin.Business
         /// </summary>
         private static byte[] FilterCheckerboard(byte[] buffer, int width, int height)
         {
-            var stopwatch = Stopwatch.StartNew();
-
             // Convert to displayValues[,]
             var displayValues = new int[height, width];
             for (int y = 0; y < height; y++)
@@ -232,8 +229,6 @@ namespace BelviLin.Business
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                     binaryMask[y, x] = displayValues[y, x] < threshold;
-
-            stopwatch.Stop();
 
             // horiz - AND - 17×17
             var horizMask = new bool[height, width];
@@ -424,9 +419,7 @@ namespace BelviLin.Business
             // The frame is flipped 180° before detection. This matches AlignRois and the live
             // view, so the angle applies to the same orientation.
             var buffer16Rot = RotateImage180(buffer16, imageWidth, imageHeight);
-            var stopwatch = Stopwatch.StartNew();
             var binaryData = FilterCheckerboard(buffer16Rot, imageWidth, imageHeight);
-            stopwatch.Stop();
 
             var corners = GetBoundingBox(binaryData, imageWidth, imageHeight);
             if (corners is null || corners.Length < 4)
@@ -1124,7 +1117,6 @@ namespace BelviLin.Business
         {
             try
             {
-                var stopwatch = Stopwatch.StartNew();
                 var buffer = EthernetCommunications.GetRawImage();
 
                 if (buffer == null || buffer.Length == 0)
@@ -1134,7 +1126,6 @@ namespace BelviLin.Business
                 }
 
                 CorrectionAngle = GetAlignmentAngle(buffer, currentDevice.CameraWidth, currentDevice.CameraHeight, currentDevice.CameraBitsPerPixel).Item2;
-                stopwatch.Stop();
                 return 0;
             }
             catch (Exception e)
