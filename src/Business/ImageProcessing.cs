@@ -224,7 +224,7 @@ namespace BelviLin.Business
             // sorted array is {2, 5, 7, 9} and the threshold is 7.
             int threshold = sortedValues[sortedValues.Length / 2];
 
-            // 2) B.Threshold (binary inverse-ish: dark squares become “on”)
+            // Threshold (binary inverse-ish: dark squares become “on”)
             var binaryMask = new bool[height, width];
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
@@ -1167,12 +1167,10 @@ namespace BelviLin.Business
                     currentDevice.TransmissionRoiSize = (int)(currentDevice.GraticuleSquareSize * scaleFactor) - currentDevice.TransmissionRoiSizeMod;
                     currentDevice.RoiHeight = (int)(currentDevice.RoiHeightModifier * scaleFactor);
 
-                    var renderX = (double)detectionResult.RoiTTopLeft.X;
-                    var renderY = (double)detectionResult.RoiTTopLeft.Y;
-                    // renderWidth holds the vertical extent and renderHeight the horizontal one.
-                    // The crop and measurement area data below use them that way.
-                    var renderWidth = (double)(detectionResult.RoiTBottomLeft.Y - detectionResult.RoiTTopLeft.Y + 1);
-                    var renderHeight = (double)(detectionResult.RoiTTopRight.X - detectionResult.RoiTTopLeft.X + 1);
+                    var renderX = detectionResult.RoiTTopLeft.X;
+                    var renderY = detectionResult.RoiTTopLeft.Y;
+                    var verticalExtent = detectionResult.RoiTBottomLeft.Y - detectionResult.RoiTTopLeft.Y + 1;
+                    var horizontalExtent = detectionResult.RoiTTopRight.X - detectionResult.RoiTTopLeft.X + 1;
 
                     // When the target is closer to the edge than the maximum margin, the margin
                     // shrinks to the distance that is available. For example, a top Y of 150 gives
@@ -1199,9 +1197,9 @@ namespace BelviLin.Business
 
                     currentDevice.ImageCropData = new int[4];
                     currentDevice.ImageCropData[0] = (int)Math.Round(renderY - _topOffset, 0, MidpointRounding.AwayFromZero);
-                    currentDevice.ImageCropData[1] = (int)Math.Round(currentDevice.CameraHeight - (renderY + _bottomOffset + renderWidth), 0, MidpointRounding.AwayFromZero);
+                    currentDevice.ImageCropData[1] = (int)Math.Round(currentDevice.CameraHeight - (renderY + _bottomOffset + verticalExtent), 0, MidpointRounding.AwayFromZero);
                     currentDevice.ImageCropData[2] = (int)Math.Round(renderX - _leftOffset, 0, MidpointRounding.AwayFromZero);
-                    currentDevice.ImageCropData[3] = (int)Math.Round(currentDevice.CameraWidth - (renderX + _rightOffset + renderHeight), 0, MidpointRounding.AwayFromZero);
+                    currentDevice.ImageCropData[3] = (int)Math.Round(currentDevice.CameraWidth - (renderX + _rightOffset + horizontalExtent), 0, MidpointRounding.AwayFromZero);
 
                     // A negative crop amount means the target plus its margin runs past the frame
                     // edge. It is clamped to 0.
@@ -1368,8 +1366,8 @@ namespace BelviLin.Business
                     currentDevice.MeasurementAreaSizeData = new double[4];
                     currentDevice.MeasurementAreaSizeData[0] = renderX;
                     currentDevice.MeasurementAreaSizeData[1] = renderY;
-                    currentDevice.MeasurementAreaSizeData[2] = renderHeight;
-                    currentDevice.MeasurementAreaSizeData[3] = renderWidth;
+                    currentDevice.MeasurementAreaSizeData[2] = horizontalExtent;
+                    currentDevice.MeasurementAreaSizeData[3] = verticalExtent;
                 }
                 else
                 {
