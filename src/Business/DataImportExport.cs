@@ -15,7 +15,7 @@ public class DataImportExport
     private static readonly ILoggingService _loggingService = ServiceProvider.GetService<ILoggingService>();
     
     /// <summary>
-    /// This is shared static state set by GetDelimiter and read by every export and import. A file
+    /// This is shared static state set by SetDelimiter and read by every export and import. A file
     /// must be loaded with the delimiter it was saved with, or no header row will be found.
     /// </summary>
     private static string _delimiter = "[Delim]";
@@ -179,7 +179,7 @@ public class DataImportExport
     /// Index 0 is the bracketed token, 1 is a comma and 2 is a tab. Any other index leaves the
     /// current delimiter unchanged.
     /// </summary>
-    public static void GetDelimiter(int index)
+    public static void SetDelimiter(int index)
     {
         switch (index)
         {

@@ -608,10 +608,9 @@ namespace BelviLin.Services.Implementations
             DisableSounds = data.DisableSounds;
             ImagesEnabled = data.ImagesEnabled;
 
-            // The index is stored as it is; GetDelimiter is called with it, and its return value
-            // is not used here.
+            // The index is stored as it is, and SetDelimiter is called with it.
             DelimiterIndex = data.DelimiterIndex;
-            DataImportExport.GetDelimiter(DelimiterIndex);
+            DataImportExport.SetDelimiter(DelimiterIndex);
 
             EthernetCommunications.ReceivingPort = data.StaticNetworkPort;
         }

@@ -907,21 +907,21 @@ public partial class MainWindow
 
         private void LstBx_Delimiter_Variants_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Indexes follow the XAML item order, which matches GetDelimiter: 0 [Delim], 1 Comma,
+            // Indexes follow the XAML item order, which matches SetDelimiter: 0 [Delim], 1 Comma,
             // 2 Tab. No selection (-1) leaves the delimiter unchanged.
             switch (CbBx_Delimiter_Variants.SelectedIndex)
             {
                 case 0: // [Delim]
                     AppService.Instance.DelimiterIndex = 0;
-                    DataImportExport.GetDelimiter(0);
+                    DataImportExport.SetDelimiter(0);
                     break;
                 case 1: // Comma
                     AppService.Instance.DelimiterIndex = 1;
-                    DataImportExport.GetDelimiter(1);
+                    DataImportExport.SetDelimiter(1);
                     break;
                 case 2: // Tab
                     AppService.Instance.DelimiterIndex = 2;
-                    DataImportExport.GetDelimiter(2);
+                    DataImportExport.SetDelimiter(2);
                     break;
             }
         }
