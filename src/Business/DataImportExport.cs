@@ -422,16 +422,14 @@ public class DataImportExport
                             // numbers match the "Image_{index}" cells even with gaps.
                             await using (stream = new FileStream(imagePath + $"\\Image_{index}.tiff", FileMode.Create))
                             {
-                                // Encoding runs on the UI dispatcher. Invoke returns the completed
-                                // task, so the await continues right away.
-                                await Application.Current.Dispatcher.Invoke(() =>
+                                // Encoding runs on the UI dispatcher.
+                                Application.Current.Dispatcher.Invoke(() =>
                                 {
                                     TiffBitmapEncoder encoder = new();
                                     encoder.Frames.Add(BitmapFrame.Create(line.Image));
                                     encoder.Save(stream);
 
                                     stream.Dispose();
-                                    return Task.CompletedTask;
                                 });
                             }
                         }
@@ -682,8 +680,6 @@ public class DataImportExport
 
     public static async Task<List<DataExportStructure>?> LoadPrj(string selectedPath, int currentDataCount)
     {
-        // The lambda returns a Task, so Task.Run unwraps it. Every path must wrap its result with
-        // Task.FromResult.
         return await Task.Run(() =>
         {
             try
@@ -691,7 +687,7 @@ public class DataImportExport
                 string dataFileName = selectedPath + "\\Data.csv";
                 // A folder without Data.csv returns null quietly, with no message.
                 if (!File.Exists(dataFileName))
-                    return Task.FromResult<List<DataExportStructure>?>(null);
+                    return null;
 
                 string[] lines = File.ReadAllLines(dataFileName);
                 List<DataExportStructure> loadedData = [];
@@ -699,14 +695,14 @@ public class DataImportExport
 
                 if (lines.Length <= 1)
                 {
-                    return Task.FromResult<List<DataExportStructure>?>(null);
+                    return null;
                 }
 
                 if (currentDataCount + (lines.Length - 1) > 200)
                 {
                     _loggingService.Log($"The number of samples to import will exceed the batch limit. Space left in batch = {200 - currentDataCount}");
                     _messageBoxService.ShowInformation("The number of samples to import will exceed the batch limit. Space left in batch = " + (200 - currentDataCount));
-                    return Task.FromResult<List<DataExportStructure>?>(null);
+                    return null;
                 }
                 Dictionary<string, int> headerIndices = null;
                 int imageIndex = -1;
@@ -759,16 +755,16 @@ public class DataImportExport
                 {
                     _loggingService.Log("Failed to find headers, Check if Delimiter matches File");
                     _messageBoxService.ShowInformation("Failed to find headers, Check if Delimiter matches File");
-                    return Task.FromResult<List<DataExportStructure>?>(null);
+                    return null;
                 }
 
-                return Task.FromResult<List<DataExportStructure>?>(loadedData);
+                return loadedData;
             }
             catch (Exception ex)
             {
                 _loggingService.Log("Error Code [8] - " + ex.Message);
                 _messageBoxService.ShowError("Error Code [8]");
-                return Task.FromResult<List<DataExportStructure>?>(null);
+                return null;
             }
         });
     }
