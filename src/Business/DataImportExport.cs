@@ -5,6 +5,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.VisualBasic.FileIO;
 using BelviLin.Services;
+using BelviLin.Services.Implementations;
 using BelviLin.Services.Interfaces;
 
 namespace BelviLin.Business;
@@ -626,10 +627,10 @@ public class DataImportExport
                 // The limit is 200 rows per batch, with every line after the first counted as a
                 // row. For example, 150 loaded and 60 lines in the file gives 150 + 59 = 209, so
                 // the file is rejected with 50 slots left.
-                if (currentDataCount + (lines.Length - 1) > 200)
+                if (currentDataCount + (lines.Length - 1) > AppService.BatchLimit)
                 {
-                    _loggingService.Log($"The number of samples to import will exceed the batch limit. Space left in batch = {200 - currentDataCount}");
-                    _messageBoxService.ShowInformation("The number of samples to import will exceed the batch limit. Space left in batch = " + (200 - currentDataCount));
+                    _loggingService.Log($"The number of samples to import will exceed the batch limit. Space left in batch = {AppService.BatchLimit - currentDataCount}");
+                    _messageBoxService.ShowInformation("The number of samples to import will exceed the batch limit. Space left in batch = " + (AppService.BatchLimit - currentDataCount));
                     return null;
                 }
 
@@ -698,10 +699,10 @@ public class DataImportExport
                     return null;
                 }
 
-                if (currentDataCount + (lines.Length - 1) > 200)
+                if (currentDataCount + (lines.Length - 1) > AppService.BatchLimit)
                 {
-                    _loggingService.Log($"The number of samples to import will exceed the batch limit. Space left in batch = {200 - currentDataCount}");
-                    _messageBoxService.ShowInformation("The number of samples to import will exceed the batch limit. Space left in batch = " + (200 - currentDataCount));
+                    _loggingService.Log($"The number of samples to import will exceed the batch limit. Space left in batch = {AppService.BatchLimit - currentDataCount}");
+                    _messageBoxService.ShowInformation("The number of samples to import will exceed the batch limit. Space left in batch = " + (AppService.BatchLimit - currentDataCount));
                     return null;
                 }
                 Dictionary<string, int> headerIndices = null;

@@ -339,9 +339,9 @@ public partial class MainWindow
                 // The table holds at most 200 rows in total. For example, with 190 rows and 15
                 // requested, 205 is over the limit, so the request is refused and the message
                 // reports 10 remaining.
-                if (numberOfSamples + LstVw_Previouse_Results.Items.Count > 200)
+                if (numberOfSamples + LstVw_Previouse_Results.Items.Count > AppService.BatchLimit)
                 {
-                    _messageBoxService.ShowWarning($"The number of samples requested exceeds the batch limit. {200 - LstVw_Previouse_Results.Items.Count} of {200} samples remaining");
+                    _messageBoxService.ShowWarning($"The number of samples requested exceeds the batch limit. {AppService.BatchLimit - LstVw_Previouse_Results.Items.Count} of {AppService.BatchLimit} samples remaining");
 
                     UiControls.Instance.Reset_UI();
                     UiControls.Instance.Enable_All_Buttons();
