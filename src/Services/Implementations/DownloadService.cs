@@ -17,10 +17,10 @@ public class DownloadService
     public async Task<HttpStatusCode> Download(string product, string channel, string fullVersion, string downloadExtension, string destinationFolder, string destinationFilename)
     {
         _loggingService.Log($"DOWNLOADING NEW UPDATE!");
-        string version = fullVersion.ToString();
+        string version = fullVersion;
         if(fullVersion.Contains('+'))
         {
-            version = fullVersion.ToString().Split('+')[0];
+            version = fullVersion.Split('+')[0];
         }
         if (channel == "feature")
             version = "latest";

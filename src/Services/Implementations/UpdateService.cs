@@ -215,7 +215,7 @@ public class UpdateService : IUpdateService
                 UseShellExecute = true
             });
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // Failed to find MSI installer; open explorer to show install package
             Process.Start(new ProcessStartInfo
