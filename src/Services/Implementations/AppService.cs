@@ -112,7 +112,7 @@ namespace BelviLin.Services.Implementations
         /// </summary>
         public static string LocalAppData => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            UpdateService.CompanyName.Replace(".", ""), UpdateService.ProductName + string.Empty);
+            UpdateService.CompanyName.Replace(".", ""), UpdateService.ProductName);
 
         /// <summary>
         /// All settings files sit directly in this application's LocalAppData folder. Each save
