@@ -167,8 +167,8 @@ namespace BelviLin.Models
         private string auto_exposure;
         public string AutoExposure { get => auto_exposure; set => SetProperty(ref auto_exposure, value); }
 
-        private string auto_allignment;
-        public string AutoAlignment { get => auto_allignment; set => SetProperty(ref auto_allignment, value); }
+        private string auto_alignment;
+        public string AutoAlignment { get => auto_alignment; set => SetProperty(ref auto_alignment, value); }
 
         private string user_column_1;
         public string UserColumn1 { get => user_column_1; set => SetProperty(ref user_column_1, value); }
