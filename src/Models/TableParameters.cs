@@ -5,10 +5,12 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json.Linq;
 
-namespace BelviLin.Models; /// <summary>
-							 /// Model for storing data about columns in Table.
-							 /// Holds trace colors.
-							 /// </summary>
+namespace BelviLin.Models;
+
+/// <summary>
+/// Model for storing data about columns in Table.
+/// Holds trace colors.
+/// </summary>
 public partial class TableParameters : ObservableObject
 {
     #region Variables
