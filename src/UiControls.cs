@@ -2061,10 +2061,10 @@ public class UiControls
 
         // The transmission box's top-left is the camera size minus the first two measurement-area
         // values. Its size is the third and fourth values.
-        var leftVerticalCrop = device.CameraWidth - (int)device.MeasurementAreaSizeData[0];
-        var verticalCrop = device.CameraHeight - (int)device.MeasurementAreaSizeData[1];
-        var horizontalWidth = (int)device.MeasurementAreaSizeData[2];
-        var horizontalHeight = (int)device.MeasurementAreaSizeData[3];
+        var mirroredAreaX = device.CameraWidth - (int)device.MeasurementAreaSizeData[0];
+        var mirroredAreaY = device.CameraHeight - (int)device.MeasurementAreaSizeData[1];
+        var areaWidth = (int)device.MeasurementAreaSizeData[2];
+        var areaHeight = (int)device.MeasurementAreaSizeData[3];
 
         // Positions are taken from the far edge (size minus location), so a camera coordinate of 0
         // lands at the right or bottom of the display. Example: width 2000, location 1500 and
@@ -2088,8 +2088,8 @@ public class UiControls
         window.TxBx_ROI7.Margin = new Thickness((_expandedImageWidth - (device.RoiLocations[6][0]-_expandedImageWidthMod)) / _imageWidthScaleFactor - device.RoiHeight / _imageWidthScaleFactor,
             (_expandedImageHeight - (device.RoiLocations[6][1]-_expandedImageHeightMod)) / _imageHeightScaleFactor, 0, 0);
 
-        window.TxBx_Trans.Margin = new Thickness((_expandedImageWidth - (leftVerticalCrop-_expandedImageWidthMod)) / _imageWidthScaleFactor,
-            (_expandedImageHeight - (verticalCrop-_expandedImageHeightMod)) / _imageHeightScaleFactor, 0, 0);
+        window.TxBx_Trans.Margin = new Thickness((_expandedImageWidth - (mirroredAreaX-_expandedImageWidthMod)) / _imageWidthScaleFactor,
+            (_expandedImageHeight - (mirroredAreaY-_expandedImageHeightMod)) / _imageHeightScaleFactor, 0, 0);
         // Each small transmission box is square, TransmissionRoiSize on each side, and is shifted
         // back by one side on both axes, like the horizontal ROIs.
         window.TxBx_Trans1.Margin = new Thickness((_expandedImageWidth - (device.TransmissionRoiLocations[0][0]-_expandedImageWidthMod)) / _imageWidthScaleFactor - device.TransmissionRoiSize / _imageWidthScaleFactor,
@@ -2131,7 +2131,7 @@ public class UiControls
         window.TxBx_ROI5.Width = device.RoiHeight / _imageWidthScaleFactor;
         window.TxBx_ROI6.Width = device.RoiHeight / _imageWidthScaleFactor;
         window.TxBx_ROI7.Width = device.RoiHeight / _imageWidthScaleFactor;
-        window.TxBx_Trans.Width = horizontalWidth / _imageWidthScaleFactor;
+        window.TxBx_Trans.Width = areaWidth / _imageWidthScaleFactor;
         window.TxBx_Trans1.Width = device.TransmissionRoiSize / _imageWidthScaleFactor;
         window.TxBx_Trans2.Width = device.TransmissionRoiSize / _imageWidthScaleFactor;
         window.TxBx_Trans3.Width = device.TransmissionRoiSize / _imageWidthScaleFactor;
@@ -2149,7 +2149,7 @@ public class UiControls
         window.TxBx_ROI6.Height = device.RoiWidth / _imageHeightScaleFactor;
         window.TxBx_ROI7.Height = device.RoiWidth / _imageHeightScaleFactor;
         // The large transmission box uses the measurement-area size, not TransmissionRoiSize.
-        window.TxBx_Trans.Height = horizontalHeight / _imageHeightScaleFactor;
+        window.TxBx_Trans.Height = areaHeight / _imageHeightScaleFactor;
         window.TxBx_Trans1.Height = device.TransmissionRoiSize / _imageHeightScaleFactor;
         window.TxBx_Trans2.Height = device.TransmissionRoiSize / _imageHeightScaleFactor;
         window.TxBx_Trans3.Height = device.TransmissionRoiSize / _imageHeightScaleFactor;
