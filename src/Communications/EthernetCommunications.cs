@@ -770,7 +770,7 @@ namespace BelviLin.Communications
                         {
                             UiControls.Instance.Disable_All_Buttons();
                             UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Working";
-                            await MeasurementProcedures.Tare_Instrument_Async(10, AppService.Instance.PelsalorDevice);
+                            await MeasurementProcedures.Tare_Instrument_Async(AppService.SamplesPerTare, AppService.Instance.PelsalorDevice);
                             UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Idle";
                             UiControls.Instance.Reset_UI();
                             UiControls.Instance.Enable_All_Buttons();

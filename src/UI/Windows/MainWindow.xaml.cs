@@ -462,7 +462,7 @@ public partial class MainWindow
                         UiControls.Instance.Disable_All_Buttons();
                         UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Working";
 
-                        await MeasurementProcedures.Tare_Instrument_Async(10,AppService.Instance.PelsalorDevice);
+                        await MeasurementProcedures.Tare_Instrument_Async(AppService.SamplesPerTare, AppService.Instance.PelsalorDevice);
 
                         UiControls.Instance.GeneralUiBindings.MeasurementStatus = "Idle";
                         UiControls.Instance.Reset_UI();
