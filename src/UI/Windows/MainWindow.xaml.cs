@@ -103,7 +103,7 @@ public partial class MainWindow
         {
             if (!AppService.Instance.DebugMode)
             {
-                var debugPasswordWindow = new PasswordWindow("9852", false);
+                var debugPasswordWindow = new PasswordWindow(Security.AdministratorKey, false);
                 debugPasswordWindow.ShowDialog();
                 
                 if (debugPasswordWindow.DialogResult != true) return;
