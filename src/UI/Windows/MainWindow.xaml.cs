@@ -706,7 +706,7 @@ public partial class MainWindow
             if (isCtrlDown && e.Key == Key.C)
             {
                 // If the sender is not a ListView the cast gives null and nothing is copied.
-                var copyingSelectedItems = (((ListBox)(sender as ListView))?.SelectedItems);
+                var copyingSelectedItems = (sender as ListView)?.SelectedItems;
                 if (copyingSelectedItems != null)
                     DataImportExport.CopyToClipboard(AppService.Instance.Convert_To_Data_Structure(copyingSelectedItems));
             }
@@ -723,11 +723,11 @@ public partial class MainWindow
                 listBoxIndex < tableItems.Count)
             {
                 var selectedResult = tableItems[listBoxIndex];
-                var imageContorl = UiControls.Instance.ImageControl;
+                var imageControl = UiControls.Instance.ImageControl;
 
                 
                 // A result with no stored image shows ErrorImage.
-                imageContorl.ImageSource = selectedResult.Image ?? UiControls.Instance.ErrorImage;
+                imageControl.ImageSource = selectedResult.Image ?? UiControls.Instance.ErrorImage;
 
                 // All five metrics are stored in slots 0 H, 1 T, 2 W, 3 S and 4 C, so either
                 // metric of a swap pair can be shown later.
