@@ -61,10 +61,10 @@ public partial class ExpandedImageWindow
         Resize_Elements();
         // Subscribed after the first layout, so overlays follow every change in the rendered image
         // size, whether from a window resize or a new source.
-        Live_Image.SizeChanged += LiveImageOnSourceUpdated;
+        Live_Image.SizeChanged += LiveImageOnSizeChanged;
     }
 
-    private void LiveImageOnSourceUpdated(object sender, SizeChangedEventArgs e)
+    private void LiveImageOnSizeChanged(object sender, SizeChangedEventArgs e)
     {
         Resize_Elements();
     }
